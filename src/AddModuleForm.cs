@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Collections;
 using System.Windows.Forms;
-using SBMobLib;
+using ObtaTixLib;
 using System.Xml;
 
 namespace ObtaTix

@@ -6,7 +6,7 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using Microsoft.WindowsCE.Forms;
-using SBMobLib;
+using ObtaTixLib;
 
 namespace ObtaTix
 {

@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
-using SBMobLib;
+using ObtaTixLib;
 using System.Collections;
 using System.Xml;
 using System.Net;

@@ -11,7 +11,8 @@ using System.Windows.Forms;
 using System.Xml;
 using Microsoft.WindowsCE.Forms;
 using ObtaTix.Properties;
-using SBMobLib;
+using ObtaTixLib;
+using Module = ObtaTixLib.Module;
 
 namespace ObtaTix
 {

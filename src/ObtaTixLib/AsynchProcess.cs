@@ -1,0 +1,103 @@
+using System;
+using System.Threading;
+
+namespace ObtaTixLib
+{
+	/// <summary>
+	/// Work that runs on a worker thread and reports its stages to one listener.
+	/// </summary>
+	public abstract class AsynchProcess
+	{
+		private IAsynchListener listener = new AsynchListenerAdapter();
+		private Exception exception;
+		private bool cancelled;
+		private bool finished;
+		private object sync = new object();
+
+		public void assignListener(IAsynchListener l)
+		{
+			listener = l;
+		}
+
+		/// <summary>
+		/// Tells the listener that the process starts, then runs it on a worker thread and returns
+		/// at once.
+		/// </summary>
+		public void InitiateProcess()
+		{
+			listener.ProcessInitiated(this);
+			new Thread(run).Start();
+		}
+
+		public void DoInitiateProcess()
+		{
+			InitiateProcess();
+		}
+
+		private void run()
+		{
+			try
+			{
+				Process();
+			}
+			catch (Exception e)
+			{
+				exception = e;
+			}
+			lock (sync)
+			{
+				finished = true;
+			}
+			if (cancelled)
+			{
+				listener.Cancelled(this, false);
+			}
+			else if (exception != null)
+			{
+				listener.Exception(this);
+			}
+			else
+			{
+				listener.Complete(this);
+			}
+		}
+
+		/// <summary>
+		/// Cancels a process that has not ended yet: the listener hears CancelInitiated at once and
+		/// Cancelled when the worker ends.
+		/// </summary>
+		public void InitiateCancel()
+		{
+			lock (sync)
+			{
+				if (finished || cancelled)
+				{
+					return;
+				}
+				cancelled = true;
+			}
+			Abort();
+			listener.CancelInitiated(this, true);
+		}
+
+		public bool IsCancelledProcess()
+		{
+			return cancelled;
+		}
+
+		public Exception getException()
+		{
+			return exception;
+		}
+
+		/// <summary>
+		/// The work itself, run on the worker thread.
+		/// </summary>
+		protected abstract void Process();
+
+		/// <summary>
+		/// Stops the work of a cancelled process.
+		/// </summary>
+		protected abstract void Abort();
+	}
+}
