@@ -175,6 +175,9 @@ namespace ObtaTix
            {
            { c.Invoke(m);}
            }
+        // A control whose handle is not made yet belongs to the thread of the first form.
+        else if(!c.IsHandleCreated && MainForm != null && MainForm.InvokeRequired)
+           {MainForm.Invoke(m);}
         else
            {m();}
          }

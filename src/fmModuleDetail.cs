@@ -844,11 +844,11 @@ namespace ObtaTix
 				// Up and Down scroll by one page, since the form previews keys.
 				if(e.KeyCode == Keys.Down)
 				{
-					this.scPageContent.Value += scPageContent.LargeChange;
+					this.scrollPageContent(scPageContent.LargeChange);
 				}
 				if(e.KeyCode == Keys.Up)
 				{
-					this.scPageContent.Value -= scPageContent.LargeChange;
+					this.scrollPageContent(-scPageContent.LargeChange);
 				}
 			};
 			pnPageContent.Resize +=
@@ -938,7 +938,8 @@ namespace ObtaTix
 
 		private void control_MouseMove(object sender, MouseEventArgs e)
 		{
-			if(scPageContent.Visible)
+			// Only a drag scrolls: a pen moves only while it touches the screen, a mouse also hovers.
+			if(scPageContent.Visible && e.Button != MouseButtons.None)
 			{
 				Control c = (Control) sender;
 				int curY = c.PointToScreen(new Point(e.X, e.Y)).Y;
@@ -950,9 +951,17 @@ namespace ObtaTix
 					return;
 				}
 				// Dragging down lowers Value, which moves the content down with the finger.
-				scPageContent.Value -= deltaY;
+				scrollPageContent(-deltaY);
 				startY = curY;
 			}
+		}
+
+		private void scrollPageContent(int delta)
+		{
+			// Scrolling stops at either end, as far as the scroll bar's own thumb goes; a value past
+			// Minimum or Maximum would throw.
+			int last = Math.Max(scPageContent.Minimum, scPageContent.Maximum - scPageContent.LargeChange + 1);
+			scPageContent.Value = Math.Max(scPageContent.Minimum, Math.Min(last, scPageContent.Value + delta));
 		}
 
 		private void control_MouseDown(object sender, MouseEventArgs e)
