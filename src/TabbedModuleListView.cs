@@ -166,7 +166,7 @@ namespace ObtaTix
         public void SetTabs(IList<ObtaTixLib.Tab> tabs, IList<IList<ObtaTixLib.Module>> modules)
         {
             // Gathered before any tab is removed, so icons from modules on dropped tabs can still
-            // be reused. Hashtable.Add throws if two shown modules share a Name.
+            // be reused. A module shown in two tabs is kept once.
             Hashtable modulesHash = GatherModules();
 
             // Walks backwards so RemoveAt(i) only shifts pages that have already been checked.
@@ -262,7 +262,7 @@ namespace ObtaTix
                 for (int i = 0; i < lists[j].Items.Count; i++)
                 {
                     ModuleListItem ml = (ModuleListItem)lists[j].Items[i];
-                    modulesHash.Add(ml.Module.Name, ml.Module);
+                    modulesHash[ml.Module.Name] = ml.Module;
                 }
             }
             return modulesHash;

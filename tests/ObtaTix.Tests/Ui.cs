@@ -186,14 +186,18 @@ namespace ObtaTix.Tests
 		/// <summary>Clicks the form's menu item with this text, opening its parent menu first.</summary>
 		public static void Click(Form f, string text)
 		{
-			MenuItem m = Item(f.Menu, text);
-			if (m == null)
+			MethodInfo popup = typeof(MenuItem).GetMethod("OnPopup", BindingFlags.NonPublic | BindingFlags.Instance);
+			foreach (MenuItem top in f.Menu.MenuItems)
 			{
-				throw new InvalidOperationException("no menu item " + text);
+				if (top.MenuItems.Count > 0)
+				{
+					popup.Invoke(top, new object[] { EventArgs.Empty });
+				}
 			}
-			if (m.Parent is MenuItem)
+			MenuItem m = Item(f.Menu, text);
+			if (m == null || !m.Enabled)
 			{
-				((MenuItem) m.Parent).PerformSelect();
+				throw new InvalidOperationException("no enabled menu item " + text);
 			}
 			m.PerformClick();
 		}
@@ -204,10 +208,13 @@ namespace ObtaTix.Tests
 			typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty });
 		}
 
+		/// <summary>Presses and releases a key on the control.</summary>
 		public static void Key(Control c, Keys k)
 		{
-			MethodInfo down = typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance);
-			down.Invoke(c, new object[] { new KeyEventArgs(k) });
+			foreach (string on in new[] { "OnKeyDown", "OnKeyUp" })
+			{
+				typeof(Control).GetMethod(on, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { new KeyEventArgs(k) });
+			}
 		}
 	}
 
