@@ -175,8 +175,9 @@ namespace ObtaTix
            {
            { c.Invoke(m);}
            }
-        // A control whose handle is not made yet belongs to the thread of the first form.
-        else if(!c.IsHandleCreated && MainForm != null && MainForm.InvokeRequired)
+        // A control whose handle is not made yet, or is being made, cannot tell its thread:
+        // every control belongs to the thread of the first form.
+        else if(MainForm != null && MainForm.InvokeRequired)
            {MainForm.Invoke(m);}
         else
            {m();}

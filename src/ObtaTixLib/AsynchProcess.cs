@@ -13,6 +13,7 @@ namespace ObtaTixLib
 		private bool cancelled;
 		private bool finished;
 		private object sync = new object();
+		private ManualResetEvent cancelTold = new ManualResetEvent(false);
 
 		public void assignListener(IAsynchListener l)
 		{
@@ -50,6 +51,7 @@ namespace ObtaTixLib
 			}
 			if (cancelled)
 			{
+				cancelTold.WaitOne();
 				listener.Cancelled(this, false);
 			}
 			else if (exception != null)
@@ -76,8 +78,9 @@ namespace ObtaTixLib
 				}
 				cancelled = true;
 			}
-			Abort();
 			listener.CancelInitiated(this, true);
+			cancelTold.Set();
+			Abort();
 		}
 
 		public bool IsCancelledProcess()

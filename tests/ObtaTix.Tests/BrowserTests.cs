@@ -175,7 +175,7 @@ namespace ObtaTix.Tests
 					}
 					else if (step == 2 && results.Items.Count > 0 && Cursor.Current != Cursors.WaitCursor)
 					{
-						Assert.Equal(1, results.Items.Count);
+						Assert.Single(results.Items);
 						results.SelectedIndex = 0;
 						Ui.Click(d, Resources.AddModuleMenuItem);
 						return true;

@@ -22,6 +22,7 @@ namespace ObtaTix.Tests
 		static BlockingCollection<Action> queue;
 		static HashSet<Form> seen = new HashSet<Form>();
 		static bool busy;
+		static List<Exception> errors = new List<Exception>();
 
 		/// <summary>The text of each message box shown, in order; every one is answered with OK or Yes.</summary>
 		public static List<string> Messages = new List<string>();
@@ -35,6 +36,7 @@ namespace ObtaTix.Tests
 				queue = new BlockingCollection<Action>();
 				Thread t = new Thread(delegate()
 				{
+					Application.ThreadException += (s, e) => errors.Add(e.Exception);
 					System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
 					timer.Interval = 50;
 					timer.Tick += delegate { answerDialogs(); };
@@ -53,9 +55,14 @@ namespace ObtaTix.Tests
 			{
 				Messages.Clear();
 				OnDialog = null;
+				errors.Clear();
 				try
 				{
 					body();
+					if (errors.Count > 0)
+					{
+						throw new AggregateException("the UI thread met exceptions", errors);
+					}
 				}
 				catch (Exception e)
 				{
