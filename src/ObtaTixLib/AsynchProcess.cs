@@ -53,14 +53,25 @@ namespace ObtaTixLib
 			{
 				cancelTold.WaitOne();
 				listener.Cancelled(this, false);
+				return;
 			}
-			else if (exception != null)
-			{
-				listener.Exception(this);
-			}
-			else
+			// Complete comes before the result is handed on, so that a request which the result's
+			// handler starts finds the listener's effects of this one undone.
+			if (exception == null)
 			{
 				listener.Complete(this);
+				try
+				{
+					Deliver();
+				}
+				catch (Exception e)
+				{
+					exception = e;
+				}
+			}
+			if (exception != null)
+			{
+				listener.Exception(this);
 			}
 		}
 
@@ -97,6 +108,11 @@ namespace ObtaTixLib
 		/// The work itself, run on the worker thread.
 		/// </summary>
 		protected abstract void Process();
+
+		/// <summary>
+		/// Hands the result of the work on, on the worker thread, after Complete.
+		/// </summary>
+		protected abstract void Deliver();
 
 		/// <summary>
 		/// Stops the work of a cancelled process.

@@ -4,7 +4,8 @@ namespace ObtaTixLib
 {
 	/// <summary>
 	/// Told of the stages of an AsynchProcess. ProcessInitiated comes first; then Complete on
-	/// success, Exception on failure, or CancelInitiated and later Cancelled on a cancel.
+	/// success (before the result is handed on), Exception on failure, or CancelInitiated and
+	/// later Cancelled on a cancel.
 	/// </summary>
 	public interface IAsynchListener
 	{

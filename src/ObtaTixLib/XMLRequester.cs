@@ -16,6 +16,7 @@ namespace ObtaTixLib
 		private HttpWebRequest request;
 		private string body;
 		private WithXmlRequestDelegate callback;
+		private string answer;
 
 		/// <summary>
 		/// body, when not null, is sent as the request body in UTF-8.
@@ -39,16 +40,16 @@ namespace ObtaTixLib
 					s.Write(data, 0, data.Length);
 				}
 			}
-			string text;
 			using (WebResponse response = request.GetResponse())
 			using (StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
 			{
-				text = sr.ReadToEnd();
+				answer = sr.ReadToEnd();
 			}
-			if (!IsCancelledProcess())
-			{
-				callback(new XmlTextReader(new StringReader(text)));
-			}
+		}
+
+		protected override void Deliver()
+		{
+			callback(new XmlTextReader(new StringReader(answer)));
 		}
 
 		protected override void Abort()

@@ -204,6 +204,8 @@ namespace ObtaTix.Tests
 				Assert.Empty(Ui.Messages);
 				Assert.Equal(new[] { "Weather", "Dictionary" }, b.Modules("Home"));
 				Assert.Equal(new[] { "Train Times", "Recipes" }, b.Modules("Travel"));
+				Ui.Pump(200);
+				Assert.True(b.Form.Menu.MenuItems.Cast<MenuItem>().All(m => m.Enabled));
 			});
 		}
 

@@ -120,8 +120,8 @@ namespace ObtaTix.Tests
 			});
 			r.assignListener(ok);
 			r.InitiateProcess();
-			Assert.True(ok.End.Wait(10000));
-			Assert.Equal(new[] { "initiated", "delegate True", "complete" }, ok.Events);
+			Assert.True(SpinWait.SpinUntil(() => ok.Events.Count == 3, 10000));
+			Assert.Equal(new[] { "initiated", "complete", "delegate True" }, ok.Events);
 
 			Recorder refused = new Recorder();
 			ServerRequest server = new ServerRequest("localhost:8091", 5000);
