@@ -1024,7 +1024,7 @@ namespace ObtaTix
 			this.bnGo.Anchor = System.Windows.Forms.AnchorStyles.None;
 			this.bnGo.Location = new System.Drawing.Point(172, 1);
 			this.bnGo.Name = "bnGo";
-			this.bnGo.Size = new System.Drawing.Size(66, 21);
+			this.bnGo.Size = new System.Drawing.Size(66, 22);
 			this.bnGo.TabIndex = 0;
 			this.bnGo.Text = "bnGo";
 			this.bnGo.Click += new System.EventHandler(this.bnGo_Click);
