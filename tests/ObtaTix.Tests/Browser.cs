@@ -81,6 +81,18 @@ namespace ObtaTix.Tests
 			return Ui.Open<fmModuleDetail>();
 		}
 
+		/// <summary>Menu > Add Tab, naming the tab in its dialog.</summary>
+		public void AddTab(string name)
+		{
+			Ui.OnDialog = d =>
+			{
+				((fmAddTab) d).txName.Text = name;
+				Ui.Click(d, Resources.OK);
+				return true;
+			};
+			Do(Resources.AddTab, () => Tabs().Contains(name));
+		}
+
 		/// <summary>Clicks a menu item whose answer reloads the tabs, and waits for it.</summary>
 		public void Do(string item, Func<bool> until)
 		{

@@ -131,13 +131,7 @@ namespace ObtaTix.Tests
 			Ui.Run(delegate
 			{
 				Browser b = Browser.SignIn(id, "pw");
-				Ui.OnDialog = d =>
-				{
-					((fmAddTab) d).txName.Text = "Work";
-					Ui.Click(d, Resources.OK);
-					return true;
-				};
-				b.Do(Resources.AddTab, () => b.Tabs().Contains("Work"));
+				b.AddTab("Work");
 				Assert.Equal(new[] { "Home", "Travel", "Work" }, b.Tabs());
 				b.Select("Work", null);
 				b.Do(Resources.RemoveTab, () => !b.Tabs().Contains("Work"));
@@ -230,13 +224,7 @@ namespace ObtaTix.Tests
 			Ui.Run(delegate
 			{
 				Browser guest = Browser.TestDrive();
-				Ui.OnDialog = d =>
-				{
-					((fmAddTab) d).txName.Text = "Mine";
-					Ui.Click(d, Resources.OK);
-					return true;
-				};
-				guest.Do(Resources.AddTab, () => guest.Tabs().Contains("Mine"));
+				guest.AddTab("Mine");
 				Ui.Click(guest.Form, Resources.UpgradeAccount);
 				Assert.Equal(LoginForm.NEW_ACCOUNT, Program.MainForm.currentMode);
 				create(Program.MainForm, id);

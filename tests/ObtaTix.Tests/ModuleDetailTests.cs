@@ -65,6 +65,15 @@ namespace ObtaTix.Tests
 				Assert.False(para.Font.Bold);
 				Assert.StartsWith("Sunny spells", para.Text);
 				Assert.True(para.Height > 3 * DrawUtil.GetFontLineHeight(para.Font));
+
+				VScrollBar scroll = Ui.Field<VScrollBar>(d, "scPageContent");
+				for (int i = 0; i < 4; i++)
+				{
+					Ui.Key(d, Keys.Down);
+				}
+				Assert.True(scroll.Visible && scroll.Value > 0);
+				Assert.Equal(scroll.Maximum - scroll.LargeChange + 1, scroll.Value);
+				Assert.True(page(d).Bottom > 0);
 			});
 		}
 
@@ -81,6 +90,7 @@ namespace ObtaTix.Tests
 				Assert.IsNotType<LinkDrawingListItem>(l.Items[0]);
 				Assert.True(((DrawingListItem) l.Items[0]).Font.Bold);
 				Assert.IsType<LinkDrawingListItem>(l.Items[2]);
+				Ui.Key(d, Keys.Down);
 
 				pick(d, l, 2, "Pea soup");
 				Ui.Click(d, Resources.Back);
