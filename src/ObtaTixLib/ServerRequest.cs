@@ -93,8 +93,7 @@ namespace ObtaTixLib
 		/// </summary>
 		public XMLRequester GetSearchModuleRequest(Tab tab, string by, string text, WithXmlRequestDelegate cb)
 		{
-			string tabId = tab == null ? "" : tab.Id;
-			return serverRequest("GET", "directory?tab=" + esc(tabId) + "&by=" + esc(by) + "&text=" + esc(text), User, null, cb);
+			return serverRequest("GET", "directory?tab=" + esc(tab.Id) + "&by=" + esc(by) + "&text=" + esc(text), User, null, cb);
 		}
 
 		public XMLRequester getSendEmailrequest(string to, string body, WithXmlRequestDelegate cb)
