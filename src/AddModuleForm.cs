@@ -463,6 +463,14 @@ namespace ObtaTix
                
             }
 
+            /// <summary>
+            /// The arrow keys move the selection (and change tabs), so they are not dialog keys here.
+            /// </summary>
+            protected override bool IsInputKey(Keys keyData)
+            {
+                return keyData == Keys.Up || keyData == Keys.Down || keyData == Keys.Left || keyData == Keys.Right || base.IsInputKey(keyData);
+            }
+
             public event EventHandler Activated;
             protected virtual void OnActivated(EventArgs e)
             {

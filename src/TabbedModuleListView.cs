@@ -249,9 +249,9 @@ namespace ObtaTix
                 addModuleToDisplay(tabs[i], modules[i]);
             }
 
-            // Focusing the container fires mainPanel_GotFocus, which passes focus on to the
-            // selected tab's list.
-            this.getModulesContainer().Focus();
+            // Passes focus on to the selected tab's list. Focusing the container is not enough: it
+            // takes the focus itself when its first page is added, and then fires no GotFocus.
+            mainPanel_GotFocus(mainPanel, EventArgs.Empty);
         }
 
         private Hashtable GatherModules()

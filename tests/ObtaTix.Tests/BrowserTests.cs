@@ -101,27 +101,32 @@ namespace ObtaTix.Tests
 			});
 		}
 
+		static void browseWithKeys(Browser b)
+		{
+			TabControl tabs = (TabControl) b.Controller.getModulesContainer();
+			Ui.Key(b.Form, Keys.Down);
+			Ui.Key(b.Form, Keys.Down);
+			Assert.Equal("Recipes", b.Form.getActiveModule().DisplayName);
+			Ui.Key(b.Form, Keys.Up);
+			Assert.Equal("Weather", b.Form.getActiveModule().DisplayName);
+			Ui.Key(b.Form, Keys.Right);
+			Assert.Equal(1, tabs.SelectedIndex);
+			Ui.Key(b.Form, Keys.Left);
+			Assert.Equal(0, tabs.SelectedIndex);
+			Ui.Key(b.Form, Keys.Left);
+			Assert.Equal(1, tabs.SelectedIndex);
+			Ui.Click(b.Form, Resources.NextTab);
+			Assert.Equal(0, tabs.SelectedIndex);
+			Ui.Key(b.Form, Keys.Enter);
+			Assert.Equal("Weather", Ui.Open<fmModuleDetail>().Text);
+		}
+
 		[Fact]
-		public void NextTabArrowKeysAndUpDownBrowse()
+		public void NextTabArrowKeysAndEnterBrowseAfterSignInAndTestDrive()
 		{
 			string id = Stand.Account("pw");
-			Ui.Run(delegate
-			{
-				Browser b = Browser.SignIn(id, "pw");
-				TabControl tabs = (TabControl) b.Controller.getModulesContainer();
-				Ui.Click(b.Form, Resources.NextTab);
-				Assert.Equal(1, tabs.SelectedIndex);
-				Ui.Key(b.Lists()[1], Keys.Right);
-				Assert.Equal(0, tabs.SelectedIndex);
-				Ui.Key(b.Lists()[0], Keys.Left);
-				Assert.Equal(1, tabs.SelectedIndex);
-				Ui.Key(b.Lists()[1], Keys.Right);
-				Ui.Key(b.Lists()[0], Keys.Down);
-				Ui.Key(b.Lists()[0], Keys.Down);
-				Assert.Equal("Recipes", b.Form.getActiveModule().DisplayName);
-				Ui.Key(b.Lists()[0], Keys.Up);
-				Assert.Equal("Weather", b.Form.getActiveModule().DisplayName);
-			});
+			Ui.Run(delegate { browseWithKeys(Browser.SignIn(id, "pw")); });
+			Ui.Run(delegate { browseWithKeys(Browser.TestDrive()); });
 		}
 
 		[Fact]

@@ -91,6 +91,10 @@ namespace ObtaTix.Tests
 				Assert.True(((DrawingListItem) l.Items[0]).Font.Bold);
 				Assert.IsType<LinkDrawingListItem>(l.Items[2]);
 				Ui.Key(d, Keys.Down);
+				Ui.Key(d, Keys.Down);
+				Ui.Key(d, Keys.Down);
+				Ui.Key(d, Keys.Up);
+				Assert.Equal(1, l.SelectedIndex);
 
 				pick(d, l, 2, "Pea soup");
 				Ui.Click(d, Resources.Back);
@@ -113,7 +117,7 @@ namespace ObtaTix.Tests
 				Assert.Equal(Resources.SearchButtonText, Ui.Field<Button>(d, "bnGo").Text);
 				TextBox query = Ui.Field<TextBox>(d, "txSearch");
 				query.Text = "AP";
-				Ui.Key(query, Keys.Return);
+				Ui.Key(d, Keys.Return);
 				CustomListBox l = list(d, 2);
 				Assert.Equal(new[] { "Apple", "Apricot" }, items(l));
 				pick(d, l, 1, "Apricot");
@@ -165,14 +169,14 @@ namespace ObtaTix.Tests
 				lock (Stand.Up().Sync)
 				{
 					query.Text = "apple";
-					Ui.Key(query, Keys.Return);
+					Ui.Key(d, Keys.Return);
 					Ui.Click(d, Resources.Cancel);
 				}
 				Assert.Equal(Resources.SearchCancelledMessage, label());
 				Assert.True(query.Enabled);
 
 				Stand.Down();
-				Ui.Key(query, Keys.Return);
+				Ui.Key(d, Keys.Return);
 				Ui.WaitFor(() => label() != null && label().StartsWith(Resources.RemoteError), "the error label");
 				Assert.Contains("ConnectFailure", label());
 				Stand.Up();

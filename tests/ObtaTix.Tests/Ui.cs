@@ -66,7 +66,7 @@ namespace ObtaTix.Tests
 				}
 				catch (Exception e)
 				{
-					error = e;
+					error = errors.Count > 0 ? new AggregateException("the UI thread met exceptions", errors.Concat(new[] { e })) : e;
 				}
 				finally
 				{
@@ -104,9 +104,22 @@ namespace ObtaTix.Tests
 						Messages.Add((string) text.GetValue(f));
 						f.DialogResult = ((MessageBoxButtons) f.GetType().GetField("msgbox_buttons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f)) == MessageBoxButtons.YesNo ? DialogResult.Yes : DialogResult.OK;
 					}
-					else if (text == null && f.Modal && f.Visible && OnDialog != null && OnDialog(f))
+					else if (text == null && f.Modal && f.Visible && OnDialog != null)
 					{
-						OnDialog = null;
+						try
+						{
+							if (OnDialog(f))
+							{
+								OnDialog = null;
+							}
+						}
+						catch (Exception e)
+						{
+							// A failed check closes the window, so the test ends instead of waiting on it.
+							errors.Add(e);
+							OnDialog = null;
+							f.Close();
+						}
 					}
 				}
 			}
@@ -215,13 +228,46 @@ namespace ObtaTix.Tests
 			typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty });
 		}
 
-		/// <summary>Presses and releases a key on the control.</summary>
-		public static void Key(Control c, Keys k)
+		/// <summary>
+		/// Presses and releases a key on the form's focused control as the framework delivers it:
+		/// key preprocessing first, then the control's window procedure.
+		/// </summary>
+		public static void Key(Form f, Keys k)
 		{
-			foreach (string on in new[] { "OnKeyDown", "OnKeyUp" })
+			Control c = focused(f);
+			if (c == null)
 			{
-				typeof(Control).GetMethod(on, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { new KeyEventArgs(k) });
+				throw new InvalidOperationException("nothing on " + f.Text + " has the focus");
 			}
+			foreach (int msg in new[] { 0x100, 0x101 })
+			{
+				Message m = Message.Create(c.Handle, msg, (IntPtr) k, IntPtr.Zero);
+				if (c.PreProcessControlMessage(ref m) != PreProcessControlState.MessageProcessed)
+				{
+					send(c, m);
+				}
+			}
+		}
+
+		/// <summary>Taps a control at a point: the pen's press and lift, as the framework delivers them.</summary>
+		public static void Tap(Control c, int x, int y)
+		{
+			send(c, Message.Create(c.Handle, 0x201, (IntPtr) 1, (IntPtr) (y << 16 | x)));
+			send(c, Message.Create(c.Handle, 0x202, IntPtr.Zero, (IntPtr) (y << 16 | x)));
+		}
+
+		static void send(Control c, Message m)
+		{
+			typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { m });
+		}
+
+		static Control focused(Control c)
+		{
+			if (c.Focused)
+			{
+				return c;
+			}
+			return c.Controls.Cast<Control>().Select(focused).FirstOrDefault(f => f != null);
 		}
 	}
 
