@@ -51,6 +51,8 @@ namespace ObtaTix
                 }
 
             );
+            // A form shown at its designed size gets no Resize, so the handler runs once here.
+            this.OnResize(EventArgs.Empty);
             this.clbResultList.SelectedIndexChanged += new EventHandler(this.lbResultList_SelectedIndexChanged);
 
             this.tab = forTab;

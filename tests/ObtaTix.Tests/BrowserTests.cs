@@ -154,35 +154,42 @@ namespace ObtaTix.Tests
 				Browser b = Browser.SignIn(id, "pw");
 				b.Select("Travel", "Train Times");
 				int step = 0;
-				string[] byName = null;
+				string[] byDescription = null;
 				Ui.OnDialog = d =>
 				{
 					CustomListBox results = Ui.Field<CustomListBox>(d, "clbResultList");
+					ComboBox searchType = Ui.Field<ComboBox>(d, "cbSearchType");
 					if (step == 0)
 					{
-						Ui.Field<TextBox>(d, "txModuleName").Text = "PHONE";
+						searchType.SelectedIndex = 1;
+						Ui.Field<TextBox>(d, "txModuleName").Text = "harbour";
 						Ui.Click(d, Resources.Search);
 						step = 1;
 					}
-					else if (step == 1 && results.Items.Count > 0)
+					else if (step == 1 && results.Items.Count > 0 && Cursor.Current != Cursors.WaitCursor)
 					{
-						byName = results.Items.Cast<DrawingListItem>().Select(i => i.Text).ToArray();
-						Ui.Field<ComboBox>(d, "cbSearchType").SelectedIndex = 1;
-						Ui.Field<TextBox>(d, "txModuleName").Text = "harbour";
+						byDescription = results.Items.Cast<DrawingListItem>().Select(i => i.Text).ToArray();
+						searchType.SelectedIndex = 0;
+						Ui.Field<TextBox>(d, "txModuleName").Text = "e";
 						Ui.Click(d, Resources.Search);
 						step = 2;
 					}
-					else if (step == 2 && results.Items.Count > 0 && Cursor.Current != Cursors.WaitCursor)
+					else if (step == 2 && results.Items.Count > 1 && Cursor.Current != Cursors.WaitCursor)
 					{
-						Assert.Single(results.Items);
-						results.SelectedIndex = 0;
+						Assert.True(results.Top >= searchType.Bottom && results.Bottom >= d.ClientSize.Height - 2 && results.Width >= d.ClientSize.Width);
+						Ui.Tap(results, 20, 5);
+						Assert.Equal(Resources.AddModuleMenuItem, d.Menu.MenuItems[0].Text);
+						Ui.Key(d, Keys.Down);
+						Ui.Key(d, Keys.Down);
+						Ui.Key(d, Keys.Up);
+						Assert.Equal(1, results.SelectedIndex);
 						Ui.Click(d, Resources.AddModuleMenuItem);
 						return true;
 					}
 					return false;
 				};
 				b.Do(Resources.AddModule, () => b.Modules("Travel").Length == 2);
-				Assert.Equal(new[] { "Find the phone numbers of local businesses" }, byName);
+				Assert.Equal(new[] { "Headlines from the town hall and the harbour" }, byDescription);
 				Assert.Equal(new[] { "Train Times", "Local News" }, b.Modules("Travel"));
 
 				b.Select("Travel", "Train Times");
