@@ -191,6 +191,11 @@ namespace ObtaTix
                     lists.RemoveAt(i);
                     tp.Dispose();
                     list.Dispose();
+                    // The page that takes a removed selected page's place is not shown by itself, so
+                    // the selection is made anew.
+                    int selectedIndex = mainPanel.SelectedIndex;
+                    mainPanel.SelectedIndex = -1;
+                    mainPanel.SelectedIndex = selectedIndex;
 
                 }
             }

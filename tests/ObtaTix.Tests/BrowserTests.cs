@@ -138,10 +138,12 @@ namespace ObtaTix.Tests
 				Browser b = Browser.SignIn(id, "pw");
 				b.AddTab("Work");
 				Assert.Equal(new[] { "Home", "Travel", "Work" }, b.Tabs());
-				b.Select("Work", null);
-				b.Do(Resources.RemoveTab, () => !b.Tabs().Contains("Work"));
+				b.Select("Home", null);
+				b.Do(Resources.RemoveTab, () => !b.Tabs().Contains("Home"));
 				Assert.Equal(new[] { Resources.ConfirmRemoveTabQuestion }, Ui.Messages);
-				Assert.Equal(new[] { "Home", "Travel" }, b.Tabs());
+				Assert.Equal(new[] { "Travel", "Work" }, b.Tabs());
+				Assert.Equal("Travel", b.Controller.getSelectedTab().DisplayName);
+				Assert.True(b.List("Travel").Visible);
 			});
 		}
 
