@@ -566,11 +566,14 @@ namespace ObtaTix
       description.ScrollBars = ScrollBars.Vertical;
            
       PositionUnder(winAbout, body, description);
-      // Unlike the About window, the body box is resized whenever the window resizes.
-      winAbout.Resize += delegate (object wsender, System.EventArgs we)
+      // Unlike the About window, the body box is resized whenever the window resizes, and when it
+      // opens: a window shown at its designed size gets no Resize.
+      System.EventHandler fill = delegate (object wsender, System.EventArgs we)
          {
         description.Height = winAbout.ClientRectangle.Height - description.Top -5;
          };
+      winAbout.Resize += fill;
+      winAbout.Load += fill;
       
       winAbout.Text = Resources.TellAFriendTitle;
 

@@ -261,6 +261,7 @@ namespace ObtaTix.Tests
 				{
 					MenuItem send = Ui.Item(d.Menu, Resources.Send);
 					TextBox to = d.Controls.OfType<Panel>().First().Controls.OfType<TextBox>().First();
+					Assert.Equal(d.ClientSize.Height - 5, d.Controls.OfType<TextBox>().Single().Bottom);
 					to.Text = "friend@example";
 					enabled[0] = send.Enabled;
 					to.Text = "friend@example.com";
