@@ -514,10 +514,10 @@ namespace ObtaTix
                         break;
                 }
                 // Selection wraps: moving past the last item goes to 0. A negative index goes to
-                // the last item, or to -1 when the list is empty.
+                // the last item. An empty list gets -1.
                 if (newIndex > this.Items.Count - 1)
                     newIndex = 0;
-                if (newIndex < 0)
+                if (newIndex < 0 || this.Items.Count == 0)
                 {
                     if (this.Items.Count == 0)
                         newIndex = -1;

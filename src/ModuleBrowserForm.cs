@@ -573,8 +573,11 @@ namespace ObtaTix
 					
 				}
 			}
-			tabs.Add(tab);
-			modules.Add(tabModules);
+			if(tab != null)
+			{
+			  tabs.Add(tab);
+			  modules.Add(tabModules);
+			}
 			
 			  // Parsing runs on the caller's thread, and only the display update is marshalled to
 			  // the UI thread.

@@ -144,6 +144,28 @@ namespace ObtaTix.Tests
 				Assert.Equal(new[] { "Travel", "Work" }, b.Tabs());
 				Assert.Equal("Travel", b.Controller.getSelectedTab().DisplayName);
 				Assert.True(b.List("Travel").Visible);
+
+				Ui.Key(b.Form, Keys.Right);
+				Ui.Key(b.Form, Keys.Down);
+				Assert.Equal(-1, b.List("Work").SelectedIndex);
+				Ui.Key(b.Form, Keys.Right);
+				Assert.Equal("Travel", b.Controller.getSelectedTab().DisplayName);
+
+				string log = Path.Combine(LocalStorage.GetApplicationFolderPath(), "log.txt");
+				Func<string> read = () =>
+				{
+					using (StreamReader r = new StreamReader(new FileStream(log, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite)))
+					{
+						return r.ReadToEnd();
+					}
+				};
+				string logged = read();
+				b.Do(Resources.RemoveTab, () => !b.Tabs().Contains("Travel"));
+				b.Do(Resources.RemoveTab, () => b.Tabs().Length == 0);
+				Ui.Pump(200);
+				Assert.Equal(logged, read());
+				b.AddTab("Again");
+				Assert.Equal(new[] { "Again" }, b.Tabs());
 			});
 		}
 
