@@ -123,6 +123,7 @@ namespace ObtaTix
 
         public TabbedModuleListController() {
             mainPanel.GotFocus += new System.EventHandler(mainPanel_GotFocus);
+            mainPanel.SelectedIndexChanged += new System.EventHandler(mainPanel_GotFocus);
         }
 
         public ObtaTixLib.Tab[] getTabs()
@@ -136,8 +137,8 @@ namespace ObtaTix
         }
 
         /// <summary>
-        /// Forwards focus to the list so it gets the arrow keys handled in list_KeyDown. The Count
-        /// check covers a page that has no list yet.
+        /// Forwards focus to the list so it gets the arrow keys handled in list_KeyDown, also when a
+        /// tap selects another tab. The Count check covers a page that has no list yet.
         /// </summary>
         void mainPanel_GotFocus(object sender, EventArgs e)
         {

@@ -115,10 +115,16 @@ namespace ObtaTix.Tests
 			Assert.Equal(0, tabs.SelectedIndex);
 			Ui.Key(b.Form, Keys.Left);
 			Assert.Equal(1, tabs.SelectedIndex);
+			Rectangle home = tabs.GetTabRect(0);
+			Ui.Tap(tabs, home.X + home.Width / 2, home.Y + home.Height / 2);
+			Assert.Equal(0, tabs.SelectedIndex);
+			Ui.Key(b.Form, Keys.Down);
+			Assert.Equal("Recipes", b.Form.getActiveModule().DisplayName);
+			Ui.Click(b.Form, Resources.NextTab);
 			Ui.Click(b.Form, Resources.NextTab);
 			Assert.Equal(0, tabs.SelectedIndex);
 			Ui.Key(b.Form, Keys.Enter);
-			Assert.Equal("Weather", Ui.Open<fmModuleDetail>().Text);
+			Assert.Equal("Recipes", Ui.Open<fmModuleDetail>().Text);
 		}
 
 		[Fact]
