@@ -46,7 +46,7 @@ namespace ObtaTix
                 {
                     this.txModuleName.Width = this.Width - this.txModuleName.Left-1;
                     this.clbResultList.Width = this.Width;
-                    this.clbResultList.Height = this.ClientRectangle.Height - this.clbResultList.Bottom;
+                    this.clbResultList.Height = this.ClientRectangle.Height - this.clbResultList.Top;
                     this.txModuleName.Height = this.cbSearchType.Height;
                 }
 
@@ -494,17 +494,17 @@ namespace ObtaTix
                     case Keys.Up:
                         newIndex = this.selectedIndex - 1;
                         break;
-                    // Next subtracts five and Prior adds five. Each result is clamped to the list
+                    // Next adds five and Prior subtracts five. Each result is clamped to the list
                     // bounds.
                     case Keys.Next: //page down
-                        newIndex = this.SelectedIndex - 5;
-                        if (newIndex < 0)
-                            newIndex = 0;
-                        break;
-                    case Keys.Prior: //page up
                         newIndex = this.SelectedIndex + 5;
                         if (newIndex > this.items.Count - 1)
                             newIndex = this.items.Count - 1;
+                        break;
+                    case Keys.Prior: //page up
+                        newIndex = this.SelectedIndex - 5;
+                        if (newIndex < 0)
+                            newIndex = 0;
                         break;
                     case Keys.Home:
                         newIndex = 0;

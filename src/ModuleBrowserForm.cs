@@ -251,6 +251,7 @@ namespace ObtaTix
       				      tabItem.Click += delegate(object clicked, EventArgs evtClick)
       				      {
       				        Module movedModule = getActiveModule();
+      				        Tab sourceTab = moduleListController.getSelectedTab();
       				        // A move is an add to the target tab followed by a remove from the
       				        // current tab. The remove is sent only after the add has succeeded,
       				        // and its response reloads every tab.
@@ -258,11 +259,11 @@ namespace ObtaTix
           				          {
           				            Program.WithControl(this, delegate(){
       				              IList<Module> modsForTab = new List<Module>();
-      				              modsForTab.Add(getActiveModule());
+      				              modsForTab.Add(movedModule);
       				              moduleListController.addModuleToDisplay(t, modsForTab);
-          				              // The source tab is read when the add response arrives, not
-          				              // when the item was clicked.
-          				              XMLRequester removeRequester = Program.Server.GetRemoveModuleRequest(moduleListController.getSelectedTab(), movedModule,
+          				              // The source tab is the one that was selected when the item
+          				              // was clicked.
+          				              XMLRequester removeRequester = Program.Server.GetRemoveModuleRequest(sourceTab, movedModule,
           				              delegate(XmlTextReader reader)
           				              {
           				                Program.WithControl(this, delegate()
@@ -296,8 +297,8 @@ namespace ObtaTix
       				mnSwitchUser.Text = ObtaTix.Properties.Resources.SwitchUser;
       				mnSwitchUser.Click += delegate (object sender, EventArgs e) {
       				  // A guest is sent to account creation, which is why the item reads Upgrade
-      				  // for guests; other users return to login.
-      				  if(Program.Server.User.IsGuest)
+      				  // for guests; other users, and no user, return to login.
+      				  if(Program.Server.User != null && Program.Server.User.IsGuest)
       				  {
       				    doRelogin(true);
       				  }

@@ -371,7 +371,9 @@ namespace ObtaTix
     private static Thread moduleIconLoader;
     internal static void LoadModuleImage(Module m, Control c)
        {
-      moduleIconList.Add(m);//store in list
+      // The list is shared with the loader thread, so each change to it holds its lock.
+      lock(moduleIconList)
+         {moduleIconList.Add(m);}//store in list
       if(moduleIconLoader == null)//start, if needed
          {
         // The loader drains moduleIconList from the front, so modules queued while it runs are
@@ -382,8 +384,12 @@ namespace ObtaTix
               {
              while(moduleIconList.Count > 0)
                 {
-               Module current = (Module) moduleIconList[0];
-               moduleIconList.RemoveAt(0);
+               Module current;
+               lock(moduleIconList)
+                  {
+                 current = (Module) moduleIconList[0];
+                 moduleIconList.RemoveAt(0);
+                  }
                Image img = GetImageFromCache(current);
                if(img == null)
                   {

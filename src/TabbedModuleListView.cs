@@ -223,16 +223,25 @@ namespace ObtaTix
                 }
             }
 
-            // Pages already present are skipped. Each new page and its list are appended together,
-            // so the two collections stay index-aligned.
+            // New pages are added, then every page is put at its index in tabs. lists takes the
+            // same order, so the two collections stay index-aligned.
             for (int i = 0; i < newTabs.Count; ++i)
             {
                 if (mainPanel.Controls.Contains(newTabs[i]) == false)
                 {
                     mainPanel.Controls.Add(newTabs[i]);
-                    lists.Add(newLists[i]);
+                }
+                if (mainPanel.Controls.GetChildIndex(newTabs[i]) != i)
+                {
+                    mainPanel.Controls.SetChildIndex(newTabs[i], i);
+                    // A moved page keeps its old place on screen, so the selection is made anew.
+                    int selectedIndex = mainPanel.SelectedIndex;
+                    mainPanel.SelectedIndex = -1;
+                    mainPanel.SelectedIndex = selectedIndex;
                 }
             }
+            lists.Clear();
+            lists.AddRange(newLists);
 
             // modules[i] belongs to tabs[i], so modules needs at least tabs.Count entries. By this
             // point every tab has a page, so RemoveAllModules finds an index.

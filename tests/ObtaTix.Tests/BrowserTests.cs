@@ -206,13 +206,21 @@ namespace ObtaTix.Tests
 					}
 					else if (step == 2 && results.Items.Count > 1 && Cursor.Current != Cursors.WaitCursor)
 					{
-						Assert.True(results.Top >= searchType.Bottom && results.Bottom >= d.ClientSize.Height - 2 && results.Width >= d.ClientSize.Width);
+						Assert.True(results.Top >= searchType.Bottom && results.Width >= d.ClientSize.Width);
+						Assert.Equal(d.ClientSize.Height, results.Bottom);
+						d.Height -= 20;
+						Assert.Equal(d.ClientSize.Height, results.Bottom);
 						Ui.Tap(results, 20, 5);
 						Assert.Equal(Resources.AddModuleMenuItem, d.Menu.MenuItems[0].Text);
 						Ui.Key(d, Keys.Down);
 						Ui.Key(d, Keys.Down);
 						Ui.Key(d, Keys.Up);
 						Assert.Equal(1, results.SelectedIndex);
+						Ui.Key(d, Keys.Next);
+						Assert.Equal(4, results.SelectedIndex);
+						Ui.Key(d, Keys.Prior);
+						Assert.Equal(0, results.SelectedIndex);
+						Ui.Key(d, Keys.Down);
 						Ui.Click(d, Resources.AddModuleMenuItem);
 						return true;
 					}
@@ -236,7 +244,10 @@ namespace ObtaTix.Tests
 			{
 				Browser b = Browser.SignIn(id, "pw");
 				b.Select("Home", "Recipes");
-				b.Do("Travel", () => b.Modules("Home").Length == 2);
+				// The user turns to Travel before the answer comes; Recipes still leaves Home.
+				Ui.Click(b.Form, "Travel");
+				b.Select("Travel", "Train Times");
+				Ui.WaitFor(() => b.Modules("Home").Length == 2 && Cursor.Current != Cursors.WaitCursor, "the move");
 				Assert.Empty(Ui.Messages);
 				Assert.Equal(new[] { "Weather", "Dictionary" }, b.Modules("Home"));
 				Assert.Equal(new[] { "Train Times", "Recipes" }, b.Modules("Travel"));
