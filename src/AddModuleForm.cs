@@ -250,20 +250,24 @@ namespace ObtaTix
             }
             protected override void DrawItemContent(Graphics gOffScreen, int itemTop, Font font, Color fontColor, int width)
             {
-                gOffScreen.DrawLine(new Pen(fontColor), 0, itemTop, width, itemTop);
+                Pen linePen = new Pen(fontColor);
+                SolidBrush textBrush = new SolidBrush(fontColor);
+                gOffScreen.DrawLine(linePen, 0, itemTop, width, itemTop);
                 itemTop += 1;
                 // This call also refreshes lastSplit for the current width. Without it, the loop
                 // below could read a null array or lines wrapped for another width.
                 int rheight = this.GetItemHeight(gOffScreen, font, width);
-                gOffScreen.DrawString(this.title, font, new SolidBrush(fontColor), 5, itemTop);
+                gOffScreen.DrawString(this.title, font, textBrush, 5, itemTop);
                 itemTop += this.LineHeight;
                 foreach (String s in lastSplit)
                 {
-                    gOffScreen.DrawString(s, font, new SolidBrush(fontColor), 5, itemTop);
+                    gOffScreen.DrawString(s, font, textBrush, 5, itemTop);
                     itemTop += this.LineHeight;
                 }
                 itemTop += 1;
-                gOffScreen.DrawLine(new Pen(fontColor), 0, itemTop, width, itemTop);
+                gOffScreen.DrawLine(linePen, 0, itemTop, width, itemTop);
+                linePen.Dispose();
+                textBrush.Dispose();
             }
             private int GetItemHeight(Graphics g, Font f, int RenderWidth)
             {
@@ -721,6 +725,8 @@ namespace ObtaTix
                     if (this.offScreen == null || this.getWidthWithScrollbar() != this.offScreen.Width || this.ClientSize.Height != this.offScreen.Height)
                     {
                         this.vs.Visible = true;
+                        if (this.offScreen != null)
+                            this.offScreen.Dispose();
                         this.offScreen = Program.BuildBitmap(this.getWidthWithScrollbar(), this.ClientSize.Height);
                     }
                 }
@@ -729,6 +735,8 @@ namespace ObtaTix
                     if (this.offScreen == null || this.getWidthWithoutScrollbar() != this.offScreen.Width || this.ClientSize.Height != this.offScreen.Height)
                     {
                         this.vs.Visible = false;
+                        if (this.offScreen != null)
+                            this.offScreen.Dispose();
                         this.offScreen = Program.BuildBitmap(this.getWidthWithoutScrollbar(), this.ClientSize.Height);
                     }
                 }

@@ -120,6 +120,7 @@ namespace ObtaTix
             SolidBrush fBrush = new SolidBrush(fontColor);
             fBrush.Color = fontColor;
             gOffScreen.DrawString(text, font, fBrush, DrawingListItem.DRAW_OFFSET, itemTop);
+            fBrush.Dispose();
         }
         protected virtual void DrawItemBackground(Graphics gOffScreen, int itemTop, 
             bool isSelected, int paintWidth)
@@ -127,8 +128,8 @@ namespace ObtaTix
             int ih = GetItemHeight(gOffScreen, paintWidth);
             if (isSelected)
             {
-                gOffScreen.FillRectangle(new SolidBrush(SystemColors.Highlight),
-                    0, itemTop, paintWidth, ih);
+                using (SolidBrush highlight = new SolidBrush(SystemColors.Highlight))
+                    gOffScreen.FillRectangle(highlight, 0, itemTop, paintWidth, ih);
             }
         }
         protected virtual Color GetFontColor(bool isSelected) 

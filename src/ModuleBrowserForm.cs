@@ -443,6 +443,7 @@ namespace ObtaTix
 		{
 			fmAddTab fAddTab = new fmAddTab();
 			if( fAddTab.ShowDialog() == DialogResult.Cancel ) {
+				fAddTab.Dispose();
 				return;
 			}
 			// Read the name before disposing the dialog. An empty name is sent unchanged.

@@ -221,8 +221,8 @@ namespace ObtaTix
       string file = System.IO.Path.GetTempFileName();
       try
          {
-        Bitmap bmp = new Bitmap(2, 2);
-        bmp.Save(file, f);
+        using(Bitmap bmp = new Bitmap(2, 2))
+           {bmp.Save(file, f);}
         return true;
          }
       catch(System.NotSupportedException)
@@ -518,6 +518,7 @@ namespace ObtaTix
       winAbout.Text = Resources.AboutTitle;
       winAbout.ResumeLayout();
       winAbout.ShowDialog();
+      winAbout.Dispose();
        }//ShowAbout
 
     ///<summary>

@@ -36,6 +36,7 @@ namespace ObtaTix
             int yOffset = GetDrawingOffset(); ;
             int textTop = getTextTop(gOffScreen, paintWidth);
             gOffScreen.DrawString(Module.DisplayName, font, fontBrush, yOffset, itemTop + textTop);
+            fontBrush.Dispose();
 
             if (Module.Icon != null)
             {
