@@ -155,7 +155,7 @@ namespace ObtaTix
       Console.WriteLine(message);
       // Flushing every line keeps the log complete even if the process dies.
       Console.Flush();
-       }//LogToCOnsole
+       }//LogToConsole
 
     ///<summary>
     ///To execute actions that interact with the controls.
@@ -172,9 +172,7 @@ namespace ObtaTix
       try
          {
         if(c.InvokeRequired)
-           {
-           { c.Invoke(m);}
-           }
+           {c.Invoke(m);}
         // A control whose handle is not made yet, or is being made, cannot tell its thread:
         // every control belongs to the thread of the first form.
         else if(MainForm != null && MainForm.InvokeRequired)
@@ -318,10 +316,7 @@ namespace ObtaTix
     public static Image GetImageFromCache(Module m)
        {
       string path = m.GetIconUrl(GetSupportedImageFormat());
-      Image someImage;
-
-      someImage = getImageFromCache(m.Name, path);
-      return someImage;
+      return getImageFromCache(m.Name, path);
        }//method
 
     ///<summary>
@@ -393,8 +388,7 @@ namespace ObtaTix
                Image img = GetImageFromCache(current);
                if(img == null)
                   {
-                  Image someImage = GetModuleImage(current);
-                  current.Icon = someImage;
+                  current.Icon = GetModuleImage(current);
                   }
                else
                   {
@@ -526,19 +520,19 @@ namespace ObtaTix
     ///</summary>
     internal static void ShowTellAFriend(ModuleBrowserForm moduleBrowserForm)
        {
-      Form winAbout = new Form();
-      winAbout.Closing += delegate(object s, System.ComponentModel.CancelEventArgs evt){moduleBrowserForm.Visible = true;};
+      Form winTellAFriend = new Form();
+      winTellAFriend.Closing += delegate(object s, System.ComponentModel.CancelEventArgs evt){moduleBrowserForm.Visible = true;};
       PictureBox pictureIcon = new PictureBox();
       pictureIcon.Top = 5;
       pictureIcon.Image = Resources.ApplicationImage;
       pictureIcon.Height = pictureIcon.Image.Height +5;
       pictureIcon.Width = pictureIcon.Image.Width +5;
-      winAbout.Controls.Add(pictureIcon);
+      winTellAFriend.Controls.Add(pictureIcon);
 
       Label appName = new Label();
       appName.Text = Resources.AppName;
       appName.Font = new System.Drawing.Font(appName.Font.Name, appName.Font.Size+6, System.Drawing.FontStyle.Bold);
-      winAbout.Controls.Add(appName);
+      winTellAFriend.Controls.Add(appName);
       
       appName.Left = pictureIcon.Width +5;
       appName.Top = 5;
@@ -550,39 +544,39 @@ namespace ObtaTix
       toCaption.Text = Resources.TellAFriendTo;
       toCaption.Width = 25;
       TextBox txTo = new TextBox();
-      txTo.Width = winAbout.ClientSize.Width - toCaption.Width -20;
+      txTo.Width = winTellAFriend.ClientSize.Width - toCaption.Width -20;
       toCaption.Dock = DockStyle.Left;
       txTo.Dock = DockStyle.Left;
       paEmail.Height = txTo.Height;
       paEmail.Controls.Add(txTo);
       paEmail.Controls.Add(toCaption);
       
-      PositionUnder(winAbout, appName, paEmail);
+      PositionUnder(winTellAFriend, appName, paEmail);
 
       Label subject = new Label();
       subject.Text = Resources.TellAFriendSubject;
-      PositionUnder(winAbout, paEmail, subject);
+      PositionUnder(winTellAFriend, paEmail, subject);
       
       Label body = new Label();
       body.Text = Resources.TellAFriendBodyLabel;
-      PositionUnder(winAbout, subject, body);
+      PositionUnder(winTellAFriend, subject, body);
       
       TextBox description = new TextBox();
       description.Text = Resources.TellAFriendEmailContent;
       description.Multiline = true;
       description.ScrollBars = ScrollBars.Vertical;
            
-      PositionUnder(winAbout, body, description);
+      PositionUnder(winTellAFriend, body, description);
       // Unlike the About window, the body box is resized whenever the window resizes, and when it
       // opens: a window shown at its designed size gets no Resize.
       System.EventHandler fill = delegate (object wsender, System.EventArgs we)
          {
-        description.Height = winAbout.ClientRectangle.Height - description.Top -5;
+        description.Height = winTellAFriend.ClientRectangle.Height - description.Top -5;
          };
-      winAbout.Resize += fill;
-      winAbout.Load += fill;
+      winTellAFriend.Resize += fill;
+      winTellAFriend.Load += fill;
       
-      winAbout.Text = Resources.TellAFriendTitle;
+      winTellAFriend.Text = Resources.TellAFriendTitle;
 
       MenuItem mnCancel = new MenuItem();
       mnCancel.Text = Resources.Cancel;
@@ -592,7 +586,7 @@ namespace ObtaTix
       // Send stays disabled until the To text passes IsEmailSyntax, and it is checked again on
       // every change.
       mnSend.Enabled = false;
-      mnCancel.Click += delegate(object sd, System.EventArgs ev){winAbout.Close();};
+      mnCancel.Click += delegate(object sd, System.EventArgs ev){winTellAFriend.Close();};
       txTo.TextChanged += delegate(object textSender, System.EventArgs textEvt)
          {
         mnSend.Enabled = false;
@@ -612,22 +606,22 @@ namespace ObtaTix
         WithXmlRequestDelegate paction = 
            delegate(XmlTextReader rdr)
               {
-             WithControl(winAbout, delegate()
+             WithControl(winTellAFriend, delegate()
                 {
                Cursor.Current=Cursors.Default;
                MessageBox.Show(Resources.EmailSentMessage);
-               winAbout.Close();
+               winTellAFriend.Close();
                 });//with control
               };//anonymous
         XMLRequester req = Program.Server.getSendEmailrequest(to, body_text, paction);
-        req.assignListener(new CursorRequestListener(winAbout, Resources.EmailFailedMessage));
+        req.assignListener(new CursorRequestListener(winTellAFriend, Resources.EmailFailedMessage));
         req.InitiateProcess();
          };//anonymous
 
-      winAbout.Menu = new MainMenu();
-      winAbout.Menu.MenuItems.Add(mnCancel);
-      winAbout.Menu.MenuItems.Add(mnSend);
-      winAbout.ShowDialog();
+      winTellAFriend.Menu = new MainMenu();
+      winTellAFriend.Menu.MenuItems.Add(mnCancel);
+      winTellAFriend.Menu.MenuItems.Add(mnSend);
+      winTellAFriend.ShowDialog();
        }//ShowTellAFriend
 
        }//Program
