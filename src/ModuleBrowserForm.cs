@@ -180,11 +180,9 @@ namespace ObtaTix
 		    delegate()
 		    {
 		      bool stop = false;
-		      ProgressBar cont;
 		      while(!stop)
 		      {
-		        cont = pb;
-		        Program.WithControl(cont,
+		        Program.WithControl(pb,
 		          delegate()
 		          {
 		            // The bar loses its parent when a Controls.Clear runs on load, cancel or
@@ -322,14 +320,14 @@ namespace ObtaTix
       				  mnRemoveModule.Enabled = getActiveModule() != null;
       				  // A null user means no one is signed in, so every account-dependent item is
       				  // disabled.
-      				  bool displayLoginAbout = Program.Server.User != null;
-      				  mnRemoveTab.Enabled = mnRemoveTab.Enabled && displayLoginAbout;
-      			  	mnAddModule.Enabled = mnAddModule.Enabled && displayLoginAbout;
-      		  		mnRemoveModule.Enabled = mnRemoveModule.Enabled && displayLoginAbout;
-      				  mnTellAFriend.Enabled = displayLoginAbout;
-      				  mnAbout.Enabled = displayLoginAbout;
-      				  mnAddTab.Enabled = displayLoginAbout;
-      				  if(displayLoginAbout && Program.Server.User.IsGuest)
+      				  bool isSignedIn = Program.Server.User != null;
+      				  mnRemoveTab.Enabled = mnRemoveTab.Enabled && isSignedIn;
+      			  	mnAddModule.Enabled = mnAddModule.Enabled && isSignedIn;
+      		  		mnRemoveModule.Enabled = mnRemoveModule.Enabled && isSignedIn;
+      				  mnTellAFriend.Enabled = isSignedIn;
+      				  mnAbout.Enabled = isSignedIn;
+      				  mnAddTab.Enabled = isSignedIn;
+      				  if(isSignedIn && Program.Server.User.IsGuest)
       				  {
       				    mnSwitchUser.Text = ObtaTix.Properties.Resources.UpgradeAccount;
       				  }
@@ -474,10 +472,10 @@ namespace ObtaTix
 		 		
 		private MenuItem buildAdd()
 		{
-			MenuItem mnAddTab = new MenuItem();			
-			mnAddTab.Text = ObtaTix.Properties.Resources.AddModule;
-			mnAddTab.Click += new EventHandler(add_Click);
-			return mnAddTab;
+			MenuItem mnAddModule = new MenuItem();			
+			mnAddModule.Text = ObtaTix.Properties.Resources.AddModule;
+			mnAddModule.Click += new EventHandler(add_Click);
+			return mnAddModule;
 		}
 		
 		private void remove_Click(object sender, EventArgs e)
@@ -529,11 +527,10 @@ namespace ObtaTix
 		/// </summary>
 		private Module addModule()
 		{
-			Module mod = null;
-			AddModuleForm addModule = new AddModuleForm(moduleListController.getSelectedTab());
-			addModule.ShowDialog();
-			mod = addModule.SelectedModule;
-			addModule.Dispose();
+			AddModuleForm addModuleForm = new AddModuleForm(moduleListController.getSelectedTab());
+			addModuleForm.ShowDialog();
+			Module mod = addModuleForm.SelectedModule;
+			addModuleForm.Dispose();
 			return mod;
 		}
 		
@@ -614,16 +611,15 @@ namespace ObtaTix
 	      { // no click events when the browser is loading
 		   	return;
 		  }
-		  fmModuleDetail ModuleDetailForm = null;
-		  ModuleDetailForm = new fmModuleDetail(m);
-		  ModuleDetailForm.Closing += new System.ComponentModel.CancelEventHandler(
+		  fmModuleDetail moduleDetailForm = new fmModuleDetail(m);
+		  moduleDetailForm.Closing += new System.ComponentModel.CancelEventHandler(
 		    delegate(object sender, System.ComponentModel.CancelEventArgs evt)
 		    {
 		      // The browser stays hidden while the detail form is open and reappears when it
 		      // closes.
 		      Visible = true;
 		    }); 
-		  ModuleDetailForm.Show();
+		  moduleDetailForm.Show();
 		  Visible = false;
 		}
 		
