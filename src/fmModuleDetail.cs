@@ -259,7 +259,7 @@ namespace ObtaTix
 			catch(Exception ex)
 			{
 				Label l = new Label();
-				Type t = ((Object) ex).GetType();
+				Type t = ex.GetType();
 				l.Text = t.FullName + " " + ex.Message;
 				l.Width = this.pnContent.Width;
 				l.Height = 150;
@@ -274,13 +274,13 @@ namespace ObtaTix
 				if(e != null)
 				{
 					String message = Resources.RemoteError;
-					Type t = ((Object) e).GetType();
+					Type t = e.GetType();
 					// Network errors get the user-facing prefix plus the status code. Other errors
 					// replace the message with the URL, type name and text. A null exception adds
 					// nothing.
 					if (e is WebException)
 					{
-						WebException we = (WebException) (Object) e;
+						WebException we = (WebException) e;
 						message += Resources.ErrorTechnicalPrefix + e.Message + " (" + we.Status + ")";
 					}
 					else
@@ -388,8 +388,8 @@ namespace ObtaTix
 				xd.AppendChild(pageEl);
 				XmlElement paraEl = xd.CreateElement("para");
 				xd.DocumentElement.AppendChild(paraEl);
-				XmlText funLine = xd.CreateTextNode(Resources.ModuleNoResults);
-				paraEl.AppendChild(funLine);
+				XmlText noResultsText = xd.CreateTextNode(Resources.ModuleNoResults);
+				paraEl.AppendChild(noResultsText);
 				XmlTextReader dummyXml = new XmlTextReader(new StringReader(xd.InnerXml));
 				this.RenderModuleResult(dummyXml);
 			}
@@ -407,7 +407,7 @@ namespace ObtaTix
 			int cnt = 0;
 			// A null reader means Back: the saved list is restored instead of parsed. A non-null
 			// reader parses a new list.
-			bool clear = r != null;
+			bool isNewList = r != null;
 
 			Program.WithControl(this.pnContent, delegate
 			{
@@ -435,7 +435,7 @@ namespace ObtaTix
 				this.lbOptions.Tag = new ArrayList();
 			});
 
-			if(!clear)
+			if(!isNewList)
 			{
 				this.lbOptions.Tag = this.lastListItemsUrls;
 				this.lbOptions.Items.AddRange(this.lastListItems);
@@ -466,9 +466,8 @@ namespace ObtaTix
 							break;
 						case XmlNodeType.Text:
 							String text = r.ReadContentAsString();
-							String safeUrl = url;
 							texts.Add(text);
-							urls.Add(new UrlKey(safeUrl, key));
+							urls.Add(new UrlKey(url, key));
 							types.Add(type);
 
 							// The first item is shown at once, then items go out in batches of
@@ -511,7 +510,7 @@ namespace ObtaTix
 			typesList.Clear();
 			Program.WithControl(lbOptions, delegate
 			{
-				ArrayList foos = new ArrayList();
+				ArrayList items = new ArrayList();
 				for (int i = 0; i < texts.Count; i++)
 				{
 					// Items of type "cat" are drawn as bold multiline entries; every other type
@@ -519,16 +518,16 @@ namespace ObtaTix
 					if (types[i].Equals("cat"))
 					{
 						Font f = new Font(lbOptions.Font.Name, lbOptions.Font.Size, lbOptions.Font.Style | FontStyle.Bold);
-						foos.Add(new MultilineDrawingListItem(texts[i].ToString(), f, DrawUtil.GetFontLineHeight(f)));
+						items.Add(new MultilineDrawingListItem(texts[i].ToString(), f, DrawUtil.GetFontLineHeight(f)));
 					}
 					else
 					{
-						foos.Add(new LinkDrawingListItem(texts[i].ToString(), lbOptions.Font, DrawUtil.GetFontLineHeight(lbOptions.Font)));
+						items.Add(new LinkDrawingListItem(texts[i].ToString(), lbOptions.Font, DrawUtil.GetFontLineHeight(lbOptions.Font)));
 					}
 				}
 				
 				((ArrayList)lbOptions.Tag).AddRange(urls);
-				lbOptions.Items.AddRange(foos);
+				lbOptions.Items.AddRange(items);
 			});
 		}
 
@@ -611,7 +610,7 @@ namespace ObtaTix
 						if (type.Equals("image") && r.GetAttribute("url") != null)
 						{
 							int refreshInterval = 0;
-							String imageURL = (String) r.GetAttribute("url");
+							String imageURL = r.GetAttribute("url");
 							Image image = null;
 							PictureBox pb = null;
 							Program.WithControlMethod createImageLoadingPlaceholder =
@@ -757,16 +756,15 @@ namespace ObtaTix
 											f = new Font(f.Name, f.Size, f.Style | FontStyle.Bold);
 										}
 										ctrl = new TextRenderer(text, f);
-										((TextRenderer)ctrl).Width = this.pnPageContent.Width;
-										((TextRenderer)ctrl).Height = ((TextRenderer)ctrl).PreferredHeight;
+										ctrl.Width = this.pnPageContent.Width;
+										ctrl.Height = ((TextRenderer)ctrl).PreferredHeight;
 									}
 									// Blank text leaves ctrl null, and addPageContentControl
 									// ignores null.
 									this.addPageContentControl(ctrl);
 								};
 							}
-							Program.WithControlMethod m2 = method;
-							Program.WithControl(this.pnContent, m2);
+							Program.WithControl(this.pnContent, method);
 						}
 						break;
 				}
@@ -819,12 +817,11 @@ namespace ObtaTix
 
 		private int GetRefreshInterval(String p)
 		{
-			String s = p;
-			if (s != null)
+			if (p != null)
 			{
 				try
 				{
-					return Int32.Parse(s);
+					return Int32.Parse(p);
 				}
 				catch(FormatException fe)
 				{
