@@ -157,8 +157,6 @@ namespace ObtaTix
                 return;
             }
 
-            Module m = (Module)this.resultModules[this.clbResultList.SelectedIndex];
-            
             this.mainMenu1.MenuItems[0].Text = ObtaTix.Properties.Resources.AddModuleMenuItem;
             
         }
@@ -256,12 +254,12 @@ namespace ObtaTix
                 itemTop += 1;
                 // This call also refreshes lastSplit for the current width. Without it, the loop
                 // below could read a null array or lines wrapped for another width.
-                int rheight = this.GetItemHeight(gOffScreen, font, width);
-                gOffScreen.DrawString(this.title, font, textBrush, 5, itemTop);
+                this.GetItemHeight(gOffScreen, font, width);
+                gOffScreen.DrawString(this.title, font, textBrush, DRAW_OFFSET, itemTop);
                 itemTop += this.LineHeight;
                 foreach (String s in lastSplit)
                 {
-                    gOffScreen.DrawString(s, font, textBrush, 5, itemTop);
+                    gOffScreen.DrawString(s, font, textBrush, DRAW_OFFSET, itemTop);
                     itemTop += this.LineHeight;
                 }
                 itemTop += 1;
@@ -276,8 +274,8 @@ namespace ObtaTix
                 if (RenderWidth == this.lastWidth)
                     return this.lastHeight;
                 
-                // Matches the 5 px left indent used when drawing.
-                int rwidth = RenderWidth - 5;
+                // Matches the left indent used when drawing.
+                int rwidth = RenderWidth - DRAW_OFFSET;
                 
 
                 this.lastSplit = DrawUtil.GetLinesForRendering(g, this.Text, f, rwidth);
@@ -588,8 +586,6 @@ namespace ObtaTix
                 Graphics gGraphics = CreateGraphics();
                 int itemTop = -this.vs.Value + 1;
                 int itemIndex = 0;
-            
-                IDrawingListItem selectedItem = (IDrawingListItem)this.items[itemIndex];
 
                 itemTop += this.GetItemHeight(this.GetCurrentRenderWidth(), itemIndex, gGraphics);
                 while (itemIndex < this.items.Count)
@@ -717,10 +713,10 @@ namespace ObtaTix
                 if (count != this.items.Count && !this.vs.Visible)
                     count = GetViewableItemCount(0, this.getWidthWithScrollbar(), false);
 
-                bool RequiresScrollbar = this.items.Count > count;
+                bool requiresScrollbar = this.items.Count > count;
 
                 
-                if (RequiresScrollbar)
+                if (requiresScrollbar)
                 {
                     if (this.offScreen == null || this.getWidthWithScrollbar() != this.offScreen.Width || this.ClientSize.Height != this.offScreen.Height)
                     {
@@ -730,7 +726,7 @@ namespace ObtaTix
                         this.offScreen = Program.BuildBitmap(this.getWidthWithScrollbar(), this.ClientSize.Height);
                     }
                 }
-                if (!RequiresScrollbar)
+                if (!requiresScrollbar)
                 {
                     if (this.offScreen == null || this.getWidthWithoutScrollbar() != this.offScreen.Width || this.ClientSize.Height != this.offScreen.Height)
                     {
@@ -875,10 +871,6 @@ namespace ObtaTix
             }
             private Graphics drawBackground(Graphics gr)
             {
-                Rectangle r = this.ClientRectangle;
-
-                int renderHeight = r.Height;
-
                 gr.FillRectangle(new SolidBrush(Color.White), 0, 0, this.ClientRectangle.Width, this.ClientRectangle.Height);
                 return gr;
             }
