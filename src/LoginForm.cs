@@ -131,9 +131,9 @@ namespace ObtaTix
 
             this.panel1.SuspendLayout();
             this.SuspendLayout();
-            // mainMenu1
+            // mnMain
             mnMain.MenuItems.Add(this.mnOK);
-            this.mnOK.Click += new System.EventHandler(this.menuItem1_Click);
+            this.mnOK.Click += new System.EventHandler(this.mnOK_Click);
             // panel1
             this.panel1.Anchor = ((AnchorStyles)((AnchorStyles.Bottom | AnchorStyles.Left)));
             this.panel1.AutoScroll = true;
@@ -472,7 +472,7 @@ namespace ObtaTix
         {
             c.Height = c.Height * 2;
         }
-        private void menuItem1_Click(object sender, EventArgs e)
+        private void mnOK_Click(object sender, EventArgs e)
         {
                     
             // While loading, the OK menu is Cancel. The outcome comes back through LoginListener,
@@ -498,9 +498,7 @@ namespace ObtaTix
                 // built.
                 Program.Server.User = user;
 
-                WithXmlRequestDelegate callback = null;
-
-                callback = delegate(XmlTextReader reader)
+                WithXmlRequestDelegate callback = delegate(XmlTextReader reader)
                   {
                       Program.WithControl(this, delegate()
                       {
@@ -534,8 +532,7 @@ namespace ObtaTix
             }
             else
             {
-                WithXmlRequestDelegate callback = null;
-                callback = (XmlTextReader reader) =>
+                WithXmlRequestDelegate callback = (XmlTextReader reader) =>
                 {
                     Program.WithControl(this, 
                         delegate ()
@@ -554,9 +551,8 @@ namespace ObtaTix
                         );
                 };
 
-                WithXmlRequestDelegate callback2 = callback;
                 XMLRequester req =
-                  Program.Server.getCreateUserRequest(callback2, Program.Server.User, txUser.Text, txPassword.Text);
+                  Program.Server.getCreateUserRequest(callback, Program.Server.User, txUser.Text, txPassword.Text);
                 req.assignListener(new LoginListener(this));
                 currentRequest = req;
                 req.DoInitiateProcess();
