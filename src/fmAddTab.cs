@@ -15,8 +15,8 @@ namespace ObtaTix
 	  /// Public so that the caller can read the entered name after ShowDialog returns.
 	  /// </summary>
 	  public System.Windows.Forms.TextBox txName;
-	  private MenuItem menuItem1;
-	  private MenuItem menuItem2;
+	  private MenuItem mnOK;
+	  private MenuItem mnCancel;
 	  
 		/// Clean up any resources being used.
 		protected override void Dispose( bool disposing )
@@ -28,26 +28,26 @@ namespace ObtaTix
 
 		private void InitializeComponent() {
 		    	this.mainMenu1 = new System.Windows.Forms.MainMenu();
-		    	this.menuItem1 = new System.Windows.Forms.MenuItem();
-		    	this.menuItem2 = new MenuItem();
+		    	this.mnOK = new System.Windows.Forms.MenuItem();
+		    	this.mnCancel = new MenuItem();
 		    	this.lbName = new System.Windows.Forms.Label();
 		    	this.txName = new System.Windows.Forms.TextBox();
 		    	this.SuspendLayout();
 		    	// 
 		    	// mainMenu1
 		    	// 
-		    	this.mainMenu1.MenuItems.Add(this.menuItem1);
-		    	this.mainMenu1.MenuItems.Add(this.menuItem2);
+		    	this.mainMenu1.MenuItems.Add(this.mnOK);
+		    	this.mainMenu1.MenuItems.Add(this.mnCancel);
 		    	// 
-		    	// menuItem1
+		    	// mnOK
 		    	// 
-		    	this.menuItem1.Text = "OK";
-		    	this.menuItem1.Click += new System.EventHandler(this.menuItem1_Click);
+		    	this.mnOK.Text = "OK";
+		    	this.mnOK.Click += new System.EventHandler(this.mnOK_Click);
 		    	// 
-		    	// menuItem2
+		    	// mnCancel
 		    	// 
-		    	this.menuItem2.Text = "Cancel";
-		    	this.menuItem2.Click += new System.EventHandler(this.menuItem2_Click);
+		    	this.mnCancel.Text = "Cancel";
+		    	this.mnCancel.Click += new System.EventHandler(this.mnCancel_Click);
 
 		    	// 
 		    	// lbName
@@ -85,21 +85,21 @@ namespace ObtaTix
 			// The designer texts are replaced with resource strings after InitializeComponent.
 			Menu = mainMenu1;
 			this.lbName.Text = ObtaTix.Properties.Resources.TabNameLabel;
-			this.menuItem1.Text = ObtaTix.Properties.Resources.OK;
-			this.menuItem2.Text = ObtaTix.Properties.Resources.Cancel;
+			this.mnOK.Text = ObtaTix.Properties.Resources.OK;
+			this.mnCancel.Text = ObtaTix.Properties.Resources.Cancel;
 		}
 	  
 		private void fmAddTab_KeyDown(object sender, System.Windows.Forms.KeyEventArgs e)
 		{
 		}
 
-		private void menuItem1_Click(object sender, System.EventArgs e)
+		private void mnOK_Click(object sender, System.EventArgs e)
 		{
 			// Setting DialogResult closes the modal dialog, and ShowDialog returns this value.
 			this.DialogResult = DialogResult.OK;
 		}
 
-		private void menuItem2_Click(object sender, System.EventArgs e)
+		private void mnCancel_Click(object sender, System.EventArgs e)
 		{
 			this.DialogResult = DialogResult.Cancel;
 		}
