@@ -51,13 +51,13 @@ namespace ObtaTix
         }
         /// <summary>
         /// The height is computed on the first call and returned on every later call, whatever
-        /// width is passed. The text wraps within RenderWidth - 5.
+        /// width is passed. The text wraps within RenderWidth - DRAW_OFFSET.
         /// </summary>
         public virtual int CalculateItemHeight(Graphics g, int RenderWidth)
         {
             if (itemHeight == -1)
             {
-                int width = (RenderWidth - 5);
+                int width = (RenderWidth - DRAW_OFFSET);
                 itemHeight =
                     DrawUtil.GetMultilineRenderHeight(Text, g, Font, width)
                         + DrawingListItem.TOP_PAD + DrawingListItem.BOTTOM_PAD;
@@ -118,7 +118,6 @@ namespace ObtaTix
         {
             
             SolidBrush fBrush = new SolidBrush(fontColor);
-            fBrush.Color = fontColor;
             gOffScreen.DrawString(text, font, fBrush, DrawingListItem.DRAW_OFFSET, itemTop);
             fBrush.Dispose();
         }

@@ -25,10 +25,8 @@ namespace ObtaTix
         {
             // Makes sure lastSplit was computed for this width before drawing.
             GetItemHeight(gOffScreen, font, width);
-            String[] qResponse = lastSplit;
-            int drawOffset = 5;
-            DrawUtil.DrawTextLines(drawOffset, itemTop + DrawingListItem.TOP_PAD, 
-                LineHeight, font, fontColor, qResponse, gOffScreen);
+            DrawUtil.DrawTextLines(DrawingListItem.DRAW_OFFSET, itemTop + DrawingListItem.TOP_PAD, 
+                LineHeight, font, fontColor, lastSplit, gOffScreen);
         }
 
         private int GetItemHeight(Graphics g, Font f, int RenderWidth)
@@ -37,7 +35,7 @@ namespace ObtaTix
             {
                 return lastHeight;
             }
-            int width = (RenderWidth - 5);
+            int width = (RenderWidth - DrawingListItem.DRAW_OFFSET);
             lastSplit =
                     DrawUtil.GetLinesForRendering(g, Text, f, width);
             // Height is the line count times the line height plus 6 pixels of padding. Example: 3

@@ -32,10 +32,9 @@ namespace ObtaTix
         protected override void DrawItemContent(System.Drawing.Graphics gOffScreen, int itemTop, System.Drawing.Font font, System.Drawing.Color fontColor, int paintWidth)
         {
             SolidBrush fontBrush = new SolidBrush(fontColor);
-            fontBrush.Color = fontColor;
-            int yOffset = GetDrawingOffset(); ;
+            int xOffset = GetDrawingOffset();
             int textTop = getTextTop(gOffScreen, paintWidth);
-            gOffScreen.DrawString(Module.DisplayName, font, fontBrush, yOffset, itemTop + textTop);
+            gOffScreen.DrawString(Module.DisplayName, font, fontBrush, xOffset, itemTop + textTop);
             fontBrush.Dispose();
 
             if (Module.Icon != null)
@@ -65,8 +64,7 @@ namespace ObtaTix
             {
                 iconSize = Module.Icon.Width;
             }
-            int yOffset = DRAW_OFFSET + iconSize + DRAW_OFFSET;
-            return yOffset;
+            return DRAW_OFFSET + iconSize + DRAW_OFFSET;
         }
 
         /// <summary>
@@ -105,9 +103,9 @@ namespace ObtaTix
             set { tab = value; }
         }
 
-        public TabListItem(ObtaTixLib.Tab m, System.Drawing.Font f) : base(m.DisplayName, f)
+        public TabListItem(ObtaTixLib.Tab t, System.Drawing.Font f) : base(t.DisplayName, f)
         {
-            this.Tab = m;
+            this.Tab = t;
         }
     }
 
